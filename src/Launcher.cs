@@ -16,7 +16,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal class Launcher : Form
 {
-    const string GameSite = "https://game-portal.example";
+    internal static string GameSite => Environment.GetEnvironmentVariable("GAME_SITE") ?? "https://game-portal.example";
     const string GoogleDesktopClientId = "YOUR_GOOGLE_DESKTOP_CLIENT_ID.apps.googleusercontent.com";
     readonly Label status = new Label();
     readonly Label update = new Label();
@@ -39,7 +39,7 @@ internal class Launcher : Form
         var top = new FlowLayoutPanel{Dock=DockStyle.Top,Height=66,Padding=new Padding(14),BackColor=Color.FromArgb(22,26,35)};
         play = Btn("ENTRAR / JOGAR",170); retry = Btn("TENTAR NOVAMENTE",205); google = Btn("ENTRAR COM GOOGLE",210); close = Btn("FECHAR",100);
         top.Controls.AddRange(new Control[]{play,retry,google,close}); Controls.Add(top);
-        var bottom = new Panel{Dock=DockStyle.Bottom,Height=76,Padding=new Padding(18)};
+        var bottom = new Panel{Dock=DockStyle.Bottom,Height=93,Padding=new Padding(18)};
         status.Dock=DockStyle.Top;status.Height=30;status.Text="Verificando conexão…";
         update.Dock=DockStyle.Bottom;update.Height=27;update.Text="Versão 1.0.3 • Verificando atualização…";
         bottom.Controls.Add(status);bottom.Controls.Add(update);Controls.Add(bottom);
