@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -96,9 +97,10 @@ public class LauncherTests
         string site;var server=Serve("1.0.3",out site);var launcher=Show(site);
         try {
             var page=Play(launcher).CoreWebView2;int loads=0;page.NavigationCompleted+=(s,e)=>loads++;
+            var lines=new List<string>();Field<Label>(launcher,"status").TextChanged+=(s,e)=>lines.Add(Status(launcher));
             Field<Button>(launcher,"retry").PerformClick();
-            Assert.Equal("Verificando conexão…",Status(launcher));
             Until(()=>loads==1&&Status(launcher)=="Jogo carregado.");
+            Assert.Equal(new[]{"Verificando conexão…","Servidor disponível.","Jogo carregado."},lines);
         } finally { launcher.Dispose();server.Stop(); }
     }
 
