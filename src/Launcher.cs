@@ -112,14 +112,17 @@ internal class Launcher : Form
         // listener is stopped in GoogleOAuth.
         if(await Task.WhenAny(accept,Task.Delay(TimeSpan.FromMinutes(3)))!=accept)throw new Exception("O login expirou. Tente novamente.");
         using(var client=await accept) {
-            client.ReceiveTimeout=10000;
             var stream=client.GetStream();
             var reader=new StreamReader(stream,Encoding.ASCII,false,1024,true);
-            var requestLine=await reader.ReadLineAsync();
+            // Async reads ignore ReceiveTimeout, so the request line and headers share one
+            // ten-second bound; a request that doesn't arrive in time counts as invalid.
+            var timeout=Task.Delay(10000);
+            Func<Task<string>> readLine=async()=>{var read=reader.ReadLineAsync();if(await Task.WhenAny(read,timeout)!=read)throw new Exception("Resposta do Google inválida.");return await read;};
+            var requestLine=await readLine();
             // The headers are read to the blank line before the response is written, so the
             // browser gets its reply only after the full request has arrived; a null from
             // ReadLineAsync at end of stream also ends the loop.
-            string line;do{line=await reader.ReadLineAsync();}while(!string.IsNullOrEmpty(line));
+            string line;do{line=await readLine();}while(!string.IsNullOrEmpty(line));
             if(string.IsNullOrEmpty(requestLine)||!requestLine.StartsWith("GET ",StringComparison.Ordinal))throw new Exception("Resposta do Google inválida.");
             // The request target is the second space-separated token, e.g. "GET /?state=ab&code=xy
             // HTTP/1.1" gives the query "?state=ab&code=xy"; a target without '?' yields an empty
