@@ -238,8 +238,8 @@ internal class Launcher : Form
                 if(MessageBox.Show(this,"O Microsoft Edge WebView2 Runtime é necessário. Deseja abrir a página oficial para instalar?","WebView2 necessário",MessageBoxButtons.YesNo,MessageBoxIcon.Information)==DialogResult.Yes)External("https://developer.microsoft.com/microsoft-edge/webview2/");
                 status.Text="Instale o WebView2 Runtime e abra o launcher novamente.";return;
             }
-            var newWeb=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};
-            var webView=newWeb;Controls.Add(webView);webView.BringToFront();
+            var webView=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};
+            Controls.Add(webView);webView.BringToFront();
             try
             {
                 var env=await CoreWebView2Environment.CreateAsync(null,profile);
