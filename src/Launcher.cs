@@ -19,10 +19,10 @@ internal class Launcher : Form
     const string GoogleDesktopClientId = "YOUR_GOOGLE_DESKTOP_CLIENT_ID.apps.googleusercontent.com";
     readonly Label status = new Label();
     readonly Label update = new Label();
-    readonly Button play = new Button();
-    readonly Button retry = new Button();
-    readonly Button close = new Button();
-    readonly Button google = new Button();
+    readonly Button play;
+    readonly Button retry;
+    readonly Button close;
+    readonly Button google;
     readonly Panel welcome = new Panel();
     WebView2 web;
     bool checking, ready;
